@@ -1,6 +1,6 @@
 using PeNet;
 using shimgenerator;
-using shimgenerator.infrastructure.commandline;
+using Mono.Options;
 using shimgenerator.infrastructure.configuration;
 using shimgenerator.infrastructure.tokens;
 using System;
