@@ -53,10 +53,9 @@ internal sealed class ShimBuildRunner
 
             WriteDebug(configurationSettings, "Is 64Bit: {0}", Is64Bit);
 
-            // The folder name uses the 12-hour clock with no AM/PM marker, so two runs in the same
-            // second, or exactly twelve hours apart, share one folder and overwrite each other's
-            // sources.
-            var temporaryDirectory = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "VelsaNia", "shimgen", DateTime.Now.ToString("hhmmss"));
+            // The folder is named after the current second (24-hour clock), so two runs in the same
+            // second share one folder and overwrite each other's sources.
+            var temporaryDirectory = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "VelsaNia", "shimgen", DateTime.Now.ToString("HHmmss"));
 
             if (!System.IO.Directory.Exists(temporaryDirectory))
             {
@@ -97,7 +96,7 @@ internal sealed class ShimBuildRunner
 
             var iconPath = System.IO.Path.Combine(temporaryDirectory, "Icon.ico");
 
-            WriteDebug(configurationSettings, "Writing Icon [{0}] to {1}", configurationSettings.PathForIcon);
+            WriteDebug(configurationSettings, "Writing Icon [{0}] to {1}", configurationSettings.PathForIcon, iconPath);
 
             // This flag makes the embedded default icon overwrite a partially written Icon.ico
             // after a failed conversion.
@@ -105,7 +104,7 @@ internal sealed class ShimBuildRunner
 
             if (File.Exists(configurationSettings.PathForIcon))
             {
-                WriteDebug(configurationSettings, "File Exists: {0}");
+                WriteDebug(configurationSettings, "File Exists: {0}", configurationSettings.PathForIcon);
 
                 try
                 {
@@ -211,7 +210,7 @@ internal sealed class ShimBuildRunner
         }
         catch (Exception exception)
         {
-            BadExecution("Error generating shim '{0}': '{1}'.", "VelsaNia", Environment.NewLine, exception.Message);
+            BadExecution("Error generating shim '{0}': {1}'{2}'.", "VelsaNia", Environment.NewLine, exception.Message);
             CopyKernel32DependenciesToShims();
             Environment.Exit(1);
         }
@@ -260,9 +259,8 @@ internal sealed class ShimBuildRunner
         }
 
         // Version details and the subsystem are read only from an existing file ending in ".exe".
-        // The extension check is case-sensitive, so "APP.EXE" is skipped and the shim keeps its
-        // default details.
-        if (System.IO.File.Exists(fileToLoad) && System.IO.Path.GetExtension(fileToLoad) == ".exe")
+        // The extension check ignores case, so "APP.EXE" is read too.
+        if (System.IO.File.Exists(fileToLoad) && string.Equals(System.IO.Path.GetExtension(fileToLoad), ".exe", StringComparison.OrdinalIgnoreCase))
         {
             FileVersionInfo exeInfo;
 
@@ -422,19 +420,18 @@ internal sealed class ShimBuildRunner
             Usage(options);
         }
 
-        // Spaces written as "%20" or as a backslash followed by a space are removed outright, not
-        // turned into spaces, so "C:\My%20Tools\a.exe" becomes "C:\MyTools\a.exe". Paths that
-        // really contain spaces must arrive quoted instead.
-        configurationSettings.OutputPath = configurationSettings.OutputPath.Replace("%20", string.Empty).Replace("\\ ", string.Empty);
-        configurationSettings.PathToExecutable = configurationSettings.PathToExecutable.Replace("%20", string.Empty).Replace("\\ ", string.Empty);
+        // Spaces written as "%20" or as a backslash followed by a space become spaces, so
+        // "C:\My%20Tools\a.exe" becomes "C:\My Tools\a.exe".
+        configurationSettings.OutputPath = configurationSettings.OutputPath.Replace("%20", " ").Replace("\\ ", " ");
+        configurationSettings.PathToExecutable = configurationSettings.PathToExecutable.Replace("%20", " ").Replace("\\ ", " ");
         // When no icon is given, the executable path doubles as the icon source.
         // UpdateConfigurationSettingsUsingFileInformation also falls back to this path, so it must
         // be set before that call.
-        configurationSettings.PathForIcon = !string.IsNullOrWhiteSpace(configurationSettings.PathForIcon) ? configurationSettings.PathForIcon.Replace("%20", string.Empty).Replace("\\ ", string.Empty) : configurationSettings.PathToExecutable;
+        configurationSettings.PathForIcon = !string.IsNullOrWhiteSpace(configurationSettings.PathForIcon) ? configurationSettings.PathForIcon.Replace("%20", " ").Replace("\\ ", " ") : configurationSettings.PathToExecutable;
 
         if (!string.IsNullOrWhiteSpace(configurationSettings.ExecutableCommand))
         {
-            configurationSettings.ExecutableCommand = configurationSettings.ExecutableCommand.Replace("%20", string.Empty).Replace("\\ ", string.Empty);
+            configurationSettings.ExecutableCommand = configurationSettings.ExecutableCommand.Replace("%20", " ").Replace("\\ ", " ");
         }
     }
 

@@ -99,6 +99,7 @@ class Target { static int Main(string[] args) { System.Console.WriteLine(string.
 
     [Theory]
     [InlineData("target.exe")]
+    [InlineData("TARGET.EXE")]
     public void ShimCarriesTheTargetsVersionDetails(string target)
     {
         string output;
@@ -141,6 +142,26 @@ class Target { static int Main(string[] args) { System.Console.WriteLine(string.
 
         Assert.Equal(exitCode, shimgen("--path=target.exe " + arguments, out output, withCompiler));
         Assert.Contains(message, output);
+    }
+
+    [Fact]
+    public void DebugPrintsBothIconPathsAndMakesTheShim()
+    {
+        string output;
+
+        Assert.Equal(0, shimgen("--output=debug.exe --path=target.exe --debug", out output));
+        Assert.Matches(@"debug: Writing Icon \[target.exe\] to /\S+/Icon.ico", output);
+        Assert.Contains("debug.exe successfully created.", output);
+    }
+
+    [Fact]
+    public void EncodedSpaceInThePathBecomesASpace()
+    {
+        string output;
+
+        Assert.Equal(0, shimgen("--output=spaced.exe --path=My%20Tools/target.exe", out output));
+        Assert.Equal(7, run("mono", "spaced.exe a", out output));
+        Assert.Equal("a", output.Trim());
     }
 
     private static int shimgen(string arguments, out string output, bool withCompiler = true)
