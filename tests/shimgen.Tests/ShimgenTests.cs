@@ -35,19 +35,19 @@ class Target { static int Main(string[] args) { System.Console.WriteLine(string.
         }
 
         Directory.CreateDirectory(Path.Combine(Folder, "My Tools"));
-        System.IO.File.WriteAllText(Path.Combine(Folder, "target.cs"), TargetSource);
+        File.WriteAllText(Path.Combine(Folder, "target.cs"), TargetSource);
 
         var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
         var header = new byte[] { 0, 0, 1, 0, 1, 0, 1, 1, 0, 0, 1, 0, 32, 0 };
 
-        System.IO.File.WriteAllBytes(Png, png);
-        System.IO.File.WriteAllBytes(Ico, header.Concat(BitConverter.GetBytes(png.Length)).Concat(BitConverter.GetBytes(22)).Concat(png).ToArray());
+        File.WriteAllBytes(Png, png);
+        File.WriteAllBytes(Ico, header.Concat(BitConverter.GetBytes(png.Length)).Concat(BitConverter.GetBytes(22)).Concat(png).ToArray());
 
         string output;
         Assert.Equal(0, run("mcs", "-out:target.exe -win32icon:a.ico target.cs", out output));
         Assert.Equal(0, run("mcs", "-target:winexe -out:window.exe target.cs", out output));
-        System.IO.File.Copy(Path.Combine(Folder, "target.exe"), Path.Combine(Folder, "TARGET.EXE"));
-        System.IO.File.Copy(Path.Combine(Folder, "target.exe"), Path.Combine(Folder, "My Tools", "target.exe"));
+        File.Copy(Path.Combine(Folder, "target.exe"), Path.Combine(Folder, "TARGET.EXE"));
+        File.Copy(Path.Combine(Folder, "target.exe"), Path.Combine(Folder, "My Tools", "target.exe"));
     }
 
     [Theory]
@@ -130,7 +130,7 @@ class Target { static int Main(string[] args) { System.Console.WriteLine(string.
 
         var expected = failed ? Path.Combine(Root, "src", "templates", "shim.ico") : Ico;
 
-        Assert.Equal(System.IO.File.ReadAllBytes(expected), System.IO.File.ReadAllBytes(Path.Combine(Folder, "icon.ico")));
+        Assert.Equal(File.ReadAllBytes(expected), File.ReadAllBytes(Path.Combine(Folder, "icon.ico")));
     }
 
     [Theory]
