@@ -53,9 +53,9 @@ internal sealed class ShimBuildRunner
 
             WriteDebug(configurationSettings, "Is 64Bit: {0}", Is64Bit);
 
-            // The folder is named after the current second (24-hour clock), so two runs in the same
-            // second share one folder and overwrite each other's sources.
-            var temporaryDirectory = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "VelsaNia", "shimgen", DateTime.Now.ToString("HHmmss"));
+            // The folder is named after the current second (24-hour clock) and a new GUID, so two runs
+            // in the same second never share one folder.
+            var temporaryDirectory = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "VelsaNia", "shimgen", DateTime.Now.ToString("HHmmss") + "-" + Guid.NewGuid().ToString("N"));
 
             if (!System.IO.Directory.Exists(temporaryDirectory))
             {

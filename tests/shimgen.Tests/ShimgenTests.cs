@@ -3,11 +3,11 @@ using System.Diagnostics;
 using System.Drawing.IconLib;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 /// <summary>
-/// Runs the built shimgen.exe and the shims it makes under Mono. One class, so the tests run one after
-/// another: shimgen's temporary folder is named after the current second.
+/// Runs the built shimgen.exe and the shims it makes under Mono, in one shared folder.
 /// </summary>
 public class ShimgenTests
 {
@@ -77,13 +77,17 @@ class Target { static int Main(string[] args) { System.Console.WriteLine(string.
     }
 
     [Fact]
-    public void ShimRunsTheGivenCommand()
+    public void ShimRunsTheGivenCommandWhenAnotherIsMadeInTheSameSecond()
     {
         string output;
+        var together = Task.Run(() => shimgen("--output=together.exe --path=target.exe \"--command={0} together\"", out string ignored));
 
         Assert.Equal(0, shimgen("--output=command.exe --path=target.exe \"--command={0} fixed args\"", out output));
+        Assert.Equal(0, together.Result);
         Assert.Equal(7, run("mono", "command.exe other", out output));
         Assert.Equal("fixed|args", output.Trim());
+        Assert.Equal(7, run("mono", "together.exe", out output));
+        Assert.Equal("together", output.Trim());
     }
 
     [Theory]
