@@ -80,13 +80,13 @@ internal sealed class ShimBuildRunner
 
             File.write_file(assemblyInfoPath, assembly.get_manifest_string(SourceFileNames.ApplicationAssemblyInfo));
 
-            var assemblyReigstrationTemplate = assembly.get_manifest_string(SourceFileNames.AssemblyRegistrationTemplate);
+            var assemblyRegistrationTemplate = assembly.get_manifest_string(SourceFileNames.AssemblyRegistrationTemplate);
 
-            assemblyReigstrationTemplate = TokenReplacer.replace_tokens(configurationSettings, assemblyReigstrationTemplate);
+            assemblyRegistrationTemplate = TokenReplacer.replace_tokens(configurationSettings, assemblyRegistrationTemplate);
 
             var assemblyRegistrationTemplatePath = System.IO.Path.Combine(temporaryDirectory, "AssemblyRegistration.txt");
 
-            File.write_file(assemblyRegistrationTemplatePath, assemblyReigstrationTemplate);
+            File.write_file(assemblyRegistrationTemplatePath, assemblyRegistrationTemplate);
 
             var assemblyRegistrationHelperSource = assembly.get_manifest_string(SourceFileNames.AssemblyRegistrationHelper);
 
