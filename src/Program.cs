@@ -49,9 +49,9 @@ internal sealed class ShimBuildRunner
 
             WriteDebug(configurationSettings, "Is GUI: {0}", configurationSettings.IsGui);
 
-            var Is64Bit = Check64Bit();
+            var is64Bit = Check64Bit();
 
-            WriteDebug(configurationSettings, "Is 64Bit: {0}", Is64Bit);
+            WriteDebug(configurationSettings, "Is 64Bit: {0}", is64Bit);
 
             // The folder is named after the current second (24-hour clock) and a new GUID, so two runs
             // in the same second never share one folder.
@@ -167,7 +167,7 @@ internal sealed class ShimBuildRunner
 
             // The shim targets x64 only when the registry reports a 64-bit install. Otherwise csc
             // uses its default platform.
-            if (Is64Bit)
+            if (is64Bit)
             {
                 commandArguments.Append("/platform:x64 ");
             }
@@ -304,9 +304,9 @@ internal sealed class ShimBuildRunner
 
             try
             {
-                var PeFile = new PeFile(fileToLoad);
+                var peFile = new PeFile(fileToLoad);
 
-                var exeSubsystem = PeFile.ImageNtHeaders.OptionalHeader.Subsystem;
+                var exeSubsystem = peFile.ImageNtHeaders.OptionalHeader.Subsystem;
 
                 var isConsole = exeSubsystem == ImageSubsystemWindowsCui;
                 var isWindowed = exeSubsystem == ImageSubsystemWindowsGui;
