@@ -224,9 +224,7 @@ internal sealed class ShimBuildRunner
     {
         try
         {
-            var view = RegistryView.Registry32;
-
-            using (var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view).OpenSubKey(@"SOFTWARE\Microsoft\ASP.NET"))
+            using (var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(@"SOFTWARE\Microsoft\ASP.NET"))
             {
                 // Convert.ToInt32 turns a missing value (null) into 0, so an absent value also
                 // means not 64-bit.
