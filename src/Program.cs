@@ -13,19 +13,17 @@ using System.Reflection;
 
 internal sealed class ShimBuildRunner
 {
-	readonly static ConsoleColor BackgroundColor = Console.BackgroundColor;
+    readonly static ConsoleColor BackgroundColor = Console.BackgroundColor;
     readonly static ConsoleColor ForegroundColor = Console.ForegroundColor;
 
     private const ushort ImageSubsystemWindowsGui = 2;
     private const ushort ImageSubsystemWindowsCui = 3;
 
-  public static  void InvokeMain(string[] args)
+    public static void InvokeMain(string[] args)
     {
-    
-    Main(args);
-    
+        Main(args);
     }
-    
+
     static void Main(string[] args)
     {
         try
